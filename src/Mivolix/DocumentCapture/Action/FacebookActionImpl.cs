@@ -505,8 +505,9 @@ namespace Mivolix.DocumentCapture.Action
             m_handlers.Add("ACCESS_TOKEN", delegate()
             {
                 // The password must match the one used in WriteXml; a mismatch throws while the
-                // settings are loading.
-                AccessToken = EncryptUtility.DecryptString(reader.ReadElementString(), "{B499BE38-8658-408d-80C7-40F1B483B954}");
+                // settings are loading. An empty token is written unencrypted and stays empty.
+                string accessToken = reader.ReadElementString();
+                AccessToken = string.IsNullOrEmpty(accessToken) ? accessToken : EncryptUtility.DecryptString(accessToken, "{B499BE38-8658-408d-80C7-40F1B483B954}");
             });
 
             m_handlers.Add("FACEBOOK_ID", delegate()
