@@ -51,6 +51,15 @@ namespace Mivolix.DocumentCapture.Action
             AlbumId = action.AlbumId;
         }
 
+        /// <summary>
+        /// The Graph API address, ending in a slash: the FACEBOOK_GRAPH_URL environment variable
+        /// where it is set.
+        /// </summary>
+        private static string GraphUrl
+        {
+            get { return Environment.GetEnvironmentVariable("FACEBOOK_GRAPH_URL") ?? "https://graph.facebook.com/"; }
+        }
+
         public static HttpWebRequest MakeRequest(string method, string accessToken, string url)
         {
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
@@ -142,11 +151,11 @@ namespace Mivolix.DocumentCapture.Action
             // With no album id, photos are posted to the user's own photos instead of to an album.
             if (string.IsNullOrEmpty(AlbumId))
             {
-                webRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/me/photos");
+                webRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "me/photos");
             }
             else
             {
-                webRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/" + AlbumId + "/photos");
+                webRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + AlbumId + "/photos");
             }
             webRequest.ServicePoint.Expect100Continue = false;
             webRequest.Method = "POST";
@@ -162,7 +171,7 @@ namespace Mivolix.DocumentCapture.Action
         /// </summary>
         private string CreateAlbum(string albumName)
         {
-            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/me/albums?access_token=" + AccessToken);
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "me/albums?access_token=" + AccessToken);
             string result = string.Empty;
             try
             {
@@ -193,12 +202,12 @@ namespace Mivolix.DocumentCapture.Action
         }
 
         /// <summary>
-        /// Success only requires an id field in the albums response; any error, including an
+        /// Success only requires an id field in the user's /me response; any error, including an
         /// expired token, gives an empty string.
         /// </summary>
         private string GetAccountId()
         {
-            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/me/albums?access_token=" + AccessToken);
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "me?access_token=" + AccessToken);
             string result = string.Empty;
             try
             {
@@ -224,7 +233,7 @@ namespace Mivolix.DocumentCapture.Action
         /// </summary>
         public AlbumInfo[] GetAlbums()
         {
-            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/me/albums?access_token=" + AccessToken);
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "me/albums?access_token=" + AccessToken);
             List<AlbumInfo> folders = new List<AlbumInfo>();
             try
             {
@@ -350,10 +359,10 @@ namespace Mivolix.DocumentCapture.Action
                     if (m_cancelled)
                         break;
                     UploadFile(file.FileName);
+                    progress++;
 
                     if (m_progressChanged != null)
                         m_progressChanged(this, new System.ComponentModel.ProgressChangedEventArgs((int)(100 * progress) / m_files.Count, null));
-                    progress++;
                     System.Threading.Thread.Sleep(50);
                 }
             }
@@ -381,6 +390,8 @@ namespace Mivolix.DocumentCapture.Action
 
             if (!string.IsNullOrEmpty(AlbumName))
             {
+                // The saved id, if any, was not found: the album is found by name or created.
+                AlbumId = string.Empty;
                 foreach (AlbumInfo albumInfo in albumInfoArray)
                 {
                     if (albumInfo.Name == AlbumName)
@@ -391,8 +402,6 @@ namespace Mivolix.DocumentCapture.Action
                         }
                     }
                 }
-                // If the saved id is stale and nothing matches the name, the stale id stays
-                // because it is not empty, so no album is created.
                 if (string.IsNullOrEmpty(AlbumId))
                 {
                     AlbumId = CreateAlbum(AlbumName);
