@@ -29,6 +29,7 @@ namespace Mivolix.DocumentCapture.Action
         private Guid m_id;
         private string m_name;
         private System.ComponentModel.ProgressChangedEventHandler m_progressChanged;
+        private Exception m_loginError;
         private string m_albumName;
         private string m_albumId;
         public FacebookActionImpl()
@@ -321,8 +322,9 @@ namespace Mivolix.DocumentCapture.Action
             {
                 ((FacebookActionImpl)action).Login();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                m_loginError = e;
             }
         }
 
@@ -332,12 +334,12 @@ namespace Mivolix.DocumentCapture.Action
         public void DoAction()
         {
             m_cancelled = false;
+            m_loginError = null;
 
             try
             {
                 // The dialog runs on its own STA thread and Join blocks until it closes; a failed
-                // or cancelled sign-in is swallowed and the upload still goes on with the old
-                // token.
+                // or cancelled sign-in is handed back here and ends the action.
                 if (!CanLogin())
                 {
                     try
@@ -349,6 +351,8 @@ namespace Mivolix.DocumentCapture.Action
                         thread.Join();
                     }
                     catch { }
+                    if (m_loginError != null)
+                        throw m_loginError;
                 }
                 PrepareAlbum();
                 int progress = 0;
