@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using Mivolix.Action;
 using Mivolix.DocumentCapture.Action;
 using Xunit;
@@ -86,6 +87,20 @@ namespace FacebookAction.Tests
             Assert.Equal("Photos", loaded.Name);
             Assert.Equal("secret-token-123", loaded.AccessToken);
             Assert.Equal("/tmp/scans", loaded.Folder);
+        }
+
+        [Fact]
+        public void EmptySettingsElementEndsAtItsEndTag()
+        {
+            FacebookActionImpl action = new FacebookActionImpl();
+            using (XmlReader reader = XmlReader.Create(new StringReader("<ACTIONS><FacebookAction></FacebookAction><NAME>Other</NAME></ACTIONS>")))
+            {
+                reader.ReadStartElement("ACTIONS");
+                action.ReadXml(reader);
+
+                Assert.Null(action.Name);
+                Assert.Equal("NAME", reader.Name);
+            }
         }
     }
 }

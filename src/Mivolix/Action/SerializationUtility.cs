@@ -32,6 +32,18 @@ namespace Mivolix.Action
 
             for (;;)
             {
+                if (reader.EOF)
+                    break;
+
+                // Depth is compared with the starting depth so that a nested element of the same
+                // name does not end the scope early. The end tag is checked before any element is
+                // read, as it comes right after the start tag of an empty scope.
+                if ((depth == reader.Depth) && (reader.NodeType == XmlNodeType.EndElement) && (reader.Name.Equals(scopeName)))
+                {
+                    reader.ReadEndElement();
+                    break;
+                }
+
                 // A handler must consume its whole element, as ReadElementString does, or the loop
                 // reads the same node again.
                 if (handlers.ContainsKey(reader.Name))
@@ -41,16 +53,6 @@ namespace Mivolix.Action
                 else
                 {
                     SkipElement(reader);
-                }
-                if (reader.EOF)
-                    break;
-
-                // Depth is compared with the starting depth so that a nested element of the same
-                // name does not end the scope early.
-                if ((depth == reader.Depth) && (reader.NodeType == XmlNodeType.EndElement) && (reader.Name.Equals(scopeName)))
-                {
-                    reader.ReadEndElement();
-                    break;
                 }
             }
         }
