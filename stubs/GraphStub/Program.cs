@@ -73,8 +73,9 @@ namespace GraphStub
                     }
                     string header = part.Substring(0, headerEnd);
                     string content = part.Substring(headerEnd + 4, part.Length - headerEnd - 6);
+                    // The photo is bound from the file part named source, as the Graph API takes it.
                     Match file = Regex.Match(header, "filename=\"([^\"]*)\"");
-                    if (file.Success)
+                    if (file.Success && Regex.IsMatch(header, "\\bname=\"source\""))
                     {
                         fileName = file.Groups[1].Value;
                         fileBytes = latin1.GetBytes(content);

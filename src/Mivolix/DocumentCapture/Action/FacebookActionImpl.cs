@@ -134,7 +134,8 @@ namespace Mivolix.DocumentCapture.Action
             Uri.EscapeUriString(AccessToken));
 
             string format2 = "--{0}\r\n" +
-                             "Content-Disposition: form-data; {1}=\"{2}\";\r\n" +
+                             "Content-Disposition: form-data; name=\"source\"; {1}=\"{2}\"\r\n" +
+                             "Content-Type: application/octet-stream\r\n" +
                              "\r\n";
 
             containerheader.AppendFormat(
