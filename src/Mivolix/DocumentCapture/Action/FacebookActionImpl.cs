@@ -80,7 +80,7 @@ namespace Mivolix.DocumentCapture.Action
             string package = BuildRequestHeader(filePath, boundary);
             byte[] preContent = System.Text.Encoding.UTF8.GetBytes(package);
             byte[] postContent = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
-            using (FileStream fStream = new FileStream(filePath, System.IO.FileMode.Open))
+            using (FileStream fStream = new FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
                 long fileLength = fStream.Length;
                 // With AllowWriteStreamBuffering off, ContentLength must be the exact sum of the
