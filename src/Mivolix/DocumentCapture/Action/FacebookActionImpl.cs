@@ -410,6 +410,9 @@ namespace Mivolix.DocumentCapture.Action
                 if (string.IsNullOrEmpty(AlbumId))
                 {
                     AlbumId = CreateAlbum(AlbumName);
+                    // A failed creation ends the action instead of posting to the user's own photos.
+                    if (string.IsNullOrEmpty(AlbumId))
+                        throw new ActionException(global::FacebookAction.Properties.Resources.GetPromptText());
                 }
             }
         }
