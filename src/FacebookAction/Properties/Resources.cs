@@ -38,22 +38,22 @@ namespace FacebookAction.Properties
             Resources.resourceCulture = culture;
         }
 
-        internal static string GetPromptText()
+        internal static string GetFailureToCreateFolder()
         {
             return Resources.GetResourceManager().GetString("FAILURE_TO_CREATE_FOLDER", Resources.resourceCulture);
         }
 
-        internal static string GetLabelText()
+        internal static string GetFailureToLoginHarukaLink()
         {
             return Resources.GetResourceManager().GetString("FAILURE_TO_LOGIN_HARUKA_LINK", Resources.resourceCulture);
         }
 
-        internal static string GetCaptionText()
+        internal static string GetFailureToLoginHyperBizBox()
         {
             return Resources.GetResourceManager().GetString("FAILURE_TO_LOGIN_HYPER_BIZ_BOX", Resources.resourceCulture);
         }
 
-        internal static string GetErrorMessage()
+        internal static string GetFailureToLoginFacebook()
         {
             return Resources.GetResourceManager().GetString("FAILURE_TO_LOGIN_FACEBOOK", Resources.resourceCulture);
         }

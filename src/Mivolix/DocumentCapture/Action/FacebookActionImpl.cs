@@ -412,7 +412,7 @@ namespace Mivolix.DocumentCapture.Action
                     AlbumId = CreateAlbum(AlbumName);
                     // A failed creation ends the action instead of posting to the user's own photos.
                     if (string.IsNullOrEmpty(AlbumId))
-                        throw new ActionException(global::FacebookAction.Properties.Resources.GetPromptText());
+                        throw new ActionException(global::FacebookAction.Properties.Resources.GetFailureToCreateFolder());
                 }
             }
         }
@@ -423,7 +423,7 @@ namespace Mivolix.DocumentCapture.Action
             {
                 authenticationForm.TopMost = true;
                 if (authenticationForm.ShowDialog() != System.Windows.Forms.DialogResult.OK)
-                    throw new ActionException(global::FacebookAction.Properties.Resources.GetErrorMessage());
+                    throw new ActionException(global::FacebookAction.Properties.Resources.GetFailureToLoginFacebook());
                 AccessToken = authenticationForm.AccessToken;
             }
         }
