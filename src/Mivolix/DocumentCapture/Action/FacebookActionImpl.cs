@@ -100,12 +100,10 @@ namespace Mivolix.DocumentCapture.Action
                     // boundaries are sent.
                     byte[] buffer = new byte[Math.Min(upbytes, (int)fileLength)];
                     int count = 0;
-                    int progress = 0;
                     fStream.Seek(0, System.IO.SeekOrigin.Begin);
                     while ((count = fStream.Read(buffer, 0, buffer.Length)) != 0)
                     {
                         requestStream.Write(buffer, 0, count);
-                        progress += count;
                     }
                     requestStream.Write(postContent, 0, postContent.Length);
                 }
@@ -113,7 +111,9 @@ namespace Mivolix.DocumentCapture.Action
 
             // The response is only disposed, but GetResponse still throws on an HTTP error status,
             // and that ends DoAction.
-            using (webRequest.GetResponse() as HttpWebResponse) ;
+            using (webRequest.GetResponse())
+            {
+            }
         }
 
         /// <summary>
@@ -122,29 +122,29 @@ namespace Mivolix.DocumentCapture.Action
         /// </summary>
         private string BuildRequestHeader(string filePath, string boundary)
         {
-            StringBuilder containerheader = new StringBuilder();
+            StringBuilder header = new StringBuilder();
 
-            string format1 = "--{0}\r\n" +
-                            "Content-Disposition: form-data; name={1}\r\n\r\n" +
-                            "{2}\r\n";
-            containerheader.AppendFormat(
-            format1,
+            string fieldFormat = "--{0}\r\n" +
+                                 "Content-Disposition: form-data; name={1}\r\n\r\n" +
+                                 "{2}\r\n";
+            header.AppendFormat(
+            fieldFormat,
             boundary,
             "access_token",
             Uri.EscapeUriString(AccessToken));
 
-            string format2 = "--{0}\r\n" +
-                             "Content-Disposition: form-data; name=\"source\"; {1}=\"{2}\"\r\n" +
-                             "Content-Type: application/octet-stream\r\n" +
-                             "\r\n";
+            string fileFormat = "--{0}\r\n" +
+                                "Content-Disposition: form-data; name=\"source\"; {1}=\"{2}\"\r\n" +
+                                "Content-Type: application/octet-stream\r\n" +
+                                "\r\n";
 
-            containerheader.AppendFormat(
-              format2,
+            header.AppendFormat(
+              fileFormat,
               boundary,
               "filename",
               Path.GetFileName(filePath));
 
-            return containerheader.ToString();
+            return header.ToString();
         }
 
         private HttpWebRequest CreateUploadRequest(string boundary)
@@ -236,7 +236,7 @@ namespace Mivolix.DocumentCapture.Action
         public AlbumInfo[] GetAlbums()
         {
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "me/albums?access_token=" + AccessToken);
-            List<AlbumInfo> folders = new List<AlbumInfo>();
+            List<AlbumInfo> albums = new List<AlbumInfo>();
             try
             {
                 httpWebRequest.Method = "GET";
@@ -252,8 +252,8 @@ namespace Mivolix.DocumentCapture.Action
                         {
                             string albumName = (string)json["data"][i]["name"];
                             string id = (string)json["data"][i]["id"];
-                            AlbumInfo folderInfo = new AlbumInfo(albumName, id);
-                            folders.Add(folderInfo);
+                            AlbumInfo albumInfo = new AlbumInfo(albumName, id);
+                            albums.Add(albumInfo);
                         }
                     }
                 }
@@ -262,7 +262,7 @@ namespace Mivolix.DocumentCapture.Action
             {
                 // Error when get folder.
             }
-            return folders.ToArray();
+            return albums.ToArray();
         }
 
         /// <summary>
@@ -274,8 +274,8 @@ namespace Mivolix.DocumentCapture.Action
             {
                 if (string.IsNullOrEmpty(AccessToken))
                     return false;
-                string accountInfo = GetAccountId();
-                if (string.IsNullOrEmpty(accountInfo))
+                string accountId = GetAccountId();
+                if (string.IsNullOrEmpty(accountId))
                     return false;
                 return true;
             }
@@ -345,7 +345,7 @@ namespace Mivolix.DocumentCapture.Action
                 {
                     try
                     {
-                        // The STA model is required when the browser organization is displayed.
+                        // The STA model is required when the sign-in dialog is displayed.
                         Thread thread = new Thread(new ParameterizedThreadStart(LoginThreadProc));
                         thread.SetApartmentState(ApartmentState.STA);
                         thread.Start(this);
@@ -367,7 +367,7 @@ namespace Mivolix.DocumentCapture.Action
                     progress++;
 
                     if (m_progressChanged != null)
-                        m_progressChanged(this, new System.ComponentModel.ProgressChangedEventArgs((int)(100 * progress) / m_files.Count, null));
+                        m_progressChanged(this, new System.ComponentModel.ProgressChangedEventArgs(100 * progress / m_files.Count, null));
                     System.Threading.Thread.Sleep(50);
                 }
             }
@@ -379,7 +379,7 @@ namespace Mivolix.DocumentCapture.Action
 
         private void PrepareAlbum()
         {
-            // Check if album exsited.
+            // Check if the album exists.
             AlbumInfo[] albumInfoArray = GetAlbums();
             // A saved album id is kept only if it still appears among the user's albums.
             if (!string.IsNullOrEmpty(AlbumId))
@@ -401,10 +401,8 @@ namespace Mivolix.DocumentCapture.Action
                 {
                     if (albumInfo.Name == AlbumName)
                     {
-                        {
-                            AlbumId = albumInfo.Id;
-                            break;
-                        }
+                        AlbumId = albumInfo.Id;
+                        break;
                     }
                 }
                 if (string.IsNullOrEmpty(AlbumId))
@@ -447,27 +445,27 @@ namespace Mivolix.DocumentCapture.Action
         {
             add
             {
-                ProgressChangedEventHandler progressChangedEventHandler = m_progressChanged;
-                ProgressChangedEventHandler progressChangedEventHandler1;
+                ProgressChangedEventHandler handler = m_progressChanged;
+                ProgressChangedEventHandler previous;
                 do
                 {
-                    progressChangedEventHandler1 = progressChangedEventHandler;
-                    ProgressChangedEventHandler progressChangedEventHandler2 = (ProgressChangedEventHandler)Delegate.Combine(progressChangedEventHandler1, value);
-                    progressChangedEventHandler = System.Threading.Interlocked.CompareExchange<ProgressChangedEventHandler>(ref m_progressChanged, progressChangedEventHandler2, progressChangedEventHandler1);
+                    previous = handler;
+                    ProgressChangedEventHandler updated = (ProgressChangedEventHandler)Delegate.Combine(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<ProgressChangedEventHandler>(ref m_progressChanged, updated, previous);
                 }
-                while ((object)progressChangedEventHandler != (object)progressChangedEventHandler1);
+                while ((object)handler != (object)previous);
             }
             remove
             {
-                ProgressChangedEventHandler progressChangedEventHandler = m_progressChanged;
-                ProgressChangedEventHandler progressChangedEventHandler1;
+                ProgressChangedEventHandler handler = m_progressChanged;
+                ProgressChangedEventHandler previous;
                 do
                 {
-                    progressChangedEventHandler1 = progressChangedEventHandler;
-                    ProgressChangedEventHandler progressChangedEventHandler2 = (ProgressChangedEventHandler)Delegate.Remove(progressChangedEventHandler1, value);
-                    progressChangedEventHandler = System.Threading.Interlocked.CompareExchange<ProgressChangedEventHandler>(ref m_progressChanged, progressChangedEventHandler2, progressChangedEventHandler1);
+                    previous = handler;
+                    ProgressChangedEventHandler updated = (ProgressChangedEventHandler)Delegate.Remove(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<ProgressChangedEventHandler>(ref m_progressChanged, updated, previous);
                 }
-                while ((object)progressChangedEventHandler != (object)progressChangedEventHandler1);
+                while ((object)handler != (object)previous);
             }
         }
 
@@ -501,25 +499,25 @@ namespace Mivolix.DocumentCapture.Action
 
         public void ReadXml(System.Xml.XmlReader reader)
         {
-            Dictionary<string, XmlElementFoundEventHandler> m_handlers = new Dictionary<string, XmlElementFoundEventHandler>();
-            m_handlers.Add("ID", delegate()
+            Dictionary<string, XmlElementFoundEventHandler> handlers = new Dictionary<string, XmlElementFoundEventHandler>();
+            handlers.Add("ID", delegate()
             {
                 string id = reader.ReadElementString();
                 Id = new Guid(id);
             });
-            m_handlers.Add("NAME", delegate()
+            handlers.Add("NAME", delegate()
             {
                 Name = reader.ReadElementString();
             });
-            m_handlers.Add("PROFILE", delegate()
+            handlers.Add("PROFILE", delegate()
             {
                 reader.ReadElementString();
             });
-            m_handlers.Add("FACEBOOK_FOLDER", delegate()
+            handlers.Add("FACEBOOK_FOLDER", delegate()
             {
                 AlbumName = reader.ReadElementString();
             });
-            m_handlers.Add("ACCESS_TOKEN", delegate()
+            handlers.Add("ACCESS_TOKEN", delegate()
             {
                 // The password must match the one used in WriteXml; a mismatch throws while the
                 // settings are loading. An empty token is written unencrypted and stays empty.
@@ -527,17 +525,17 @@ namespace Mivolix.DocumentCapture.Action
                 AccessToken = string.IsNullOrEmpty(accessToken) ? accessToken : EncryptUtility.DecryptString(accessToken, "{B499BE38-8658-408d-80C7-40F1B483B954}");
             });
 
-            m_handlers.Add("FACEBOOK_ID", delegate()
+            handlers.Add("FACEBOOK_ID", delegate()
             {
                 AlbumId = reader.ReadElementString();
             });
 
-            m_handlers.Add("FOLDER", delegate()
+            handlers.Add("FOLDER", delegate()
             {
                 Folder = reader.ReadElementString();
             });
 
-            SerializationUtility.ParseTree(reader, m_handlers, "FacebookAction");
+            SerializationUtility.ParseTree(reader, handlers, "FacebookAction");
         }
 
         public void WriteXml(System.Xml.XmlWriter writer)
