@@ -20,12 +20,12 @@ namespace Mivolix.Action
         private static void CreateKeyAndVector(string password, int keySize, out byte[] key, int blockSize, out byte[] vector)
         {
             byte[] salt = Encoding.UTF8.GetBytes("OoIa5523mnjLNk80mn83m8");
-            Rfc2898DeriveBytes aRfc2898DeriveBytes = new Rfc2898DeriveBytes(password, salt);
-            aRfc2898DeriveBytes.IterationCount = 1000;
+            Rfc2898DeriveBytes deriveBytes = new Rfc2898DeriveBytes(password, salt);
+            deriveBytes.IterationCount = 1000;
             // With RijndaelManaged defaults, KeySize 256 gives a 32-byte key and BlockSize 128
             // gives a 16-byte IV, drawn in that order from one derivation stream.
-            key = aRfc2898DeriveBytes.GetBytes(keySize / 8);
-            vector = aRfc2898DeriveBytes.GetBytes(blockSize / 8);
+            key = deriveBytes.GetBytes(keySize / 8);
+            vector = deriveBytes.GetBytes(blockSize / 8);
         }
 
         /// <summary>
@@ -44,14 +44,14 @@ namespace Mivolix.Action
                 rijAlg.IV = vector;
 
                 // Create the file streams to handle the input and output files.
-                using (FileStream originFile = new FileStream(targetFile, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                using (FileStream targetStream = new FileStream(targetFile, System.IO.FileMode.Create, System.IO.FileAccess.Write))
                 {
                     // Create a Rijndael object with the specified key and IV.
                     ICryptoTransform encryptor = rijAlg.CreateEncryptor();
 
                     // Disposing the CryptoStream writes the final padded block and closes the
                     // output file stream before the encryptor is released.
-                    using (CryptoStream encryptStream = new CryptoStream(originFile, encryptor, CryptoStreamMode.Write))
+                    using (CryptoStream encryptStream = new CryptoStream(targetStream, encryptor, CryptoStreamMode.Write))
                     {
                         using (FileStream reader = new FileStream(sourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                         {
@@ -131,9 +131,9 @@ namespace Mivolix.Action
                     // Create a RijndaelManaged object
                     // with the specified key and IV.
                     ICryptoTransform decryptor = rijAlg.CreateDecryptor();
-                    CryptoStream aCryptoStream = new CryptoStream(encryptedMemoryStream, decryptor, CryptoStreamMode.Read);
+                    CryptoStream decryptStream = new CryptoStream(encryptedMemoryStream, decryptor, CryptoStreamMode.Read);
 
-                    using (StreamReader reader = new StreamReader((Stream)aCryptoStream, Encoding.UTF8))
+                    using (StreamReader reader = new StreamReader(decryptStream, Encoding.UTF8))
                         return reader.ReadToEnd();
                 }
             }
@@ -193,8 +193,8 @@ namespace Mivolix.Action
             }
             try
             {
-                string aEncryptedPassword = EncryptString(text, password);
-                writer.WriteElementString(name, aEncryptedPassword);
+                string encryptedText = EncryptString(text, password);
+                writer.WriteElementString(name, encryptedText);
             }
             catch (CryptographicException)
             {
